@@ -1,0 +1,218 @@
+using System;
+using System.Collections.Generic;
+
+namespace InstalatorCore.Components
+{
+    /// <summary>
+    /// Installable component together with its versions; ComponentVersion can be null when it was
+    /// never filled.
+    /// </summary>
+    public class Component
+    {
+        public int Id { get; set; }
+        public string ComponentName { get; set; }
+        public string Symbol { get; set; }
+        public string Description { get; set; }
+        public int ConfigurationId { get; set; }
+        public bool OwnProduct { get; set; }
+        public int? DisplayOrder { get; set; }
+        public bool SuggestSql { get; set; }
+        public bool SuggestDemo { get; set; }
+        public List<ComponentVersion> ComponentVersion { get; set; }
+    }
+
+    /// <summary>
+    /// One installable version of a component. UpgradeCode is null when none is recorded.
+    /// </summary>
+    public class ComponentVersion
+    {
+        public int Id { get; set; }
+        public Guid? UpgradeCode { get; set; }
+        public string VersionName { get; set; }
+        public string Symbol { get; set; }
+        public string Description { get; set; }
+        public DateTime? Released { get; set; }
+        public int ComponentId { get; set; }
+        public string VersionNumber { get; set; }
+        public bool IsBlocked { get; set; }
+        public DatabaseEntities.Requirement Requirement { get; set; }
+        public Instal.Installation Installation { get; set; }
+        public List<DatabaseEntities.Depends> Depends { get; set; }
+        public List<DatabaseEntities.Message> Message { get; set; }
+        public List<DatabaseEntities.GraphicResource> GraphicResource { get; set; }
+        public List<DatabaseEntities.License> License { get; set; }
+        public List<DatabaseEntities.CheckCommand> CheckCommand { get; set; }
+    }
+
+    /// <summary>
+    /// Installed-product details read from the Uninstall registry key; setters are protected, so
+    /// values come from a constructor or a subclass.
+    /// </summary>
+    public class ProductDetails
+    {
+        #region Properties
+        public Guid Id { get; protected set; }
+        public bool IsInstalled { get; protected set; }
+        public string Comments { get; protected set; }
+        public string Contact { get; protected set; }
+        public string DisplayName { get; protected set; }
+        public string DisplayVersion { get; protected set; }
+        public uint EstimatedSize { get; protected set; }
+        public Uri HelpLink { get; protected set; }
+        public string HelpTelephone { get; protected set; }
+        public DateTime? InstallDate { get; protected set; }
+        public string InstallLocation { get; protected set; }
+        public string InstallSource { get; protected set; }
+        public uint Language { get; protected set; }
+        public bool NoModify { get; protected set; }
+        public bool NoRemove { get; protected set; }
+        public bool NoRepair { get; protected set; }
+        public string ModifyPath { get; protected set; }
+        public string ProductID { get; protected set; }
+        public string Publisher { get; protected set; }
+        public string QuietUninstallString { get; protected set; }
+        public string Readme { get; protected set; }
+        public string UninstallString { get; protected set; }
+        public Uri URLInfoAbout { get; protected set; }
+        public Uri URLUpdateInfo { get; protected set; }
+        public Version Version { get; protected set; }
+        public uint VersionMajor { get; protected set; }
+        public uint VersionMinor { get; protected set; }
+        public uint WindowsInstaller { get; protected set; }
+        #endregion
+
+        #region Constructor
+        public ProductDetails()
+        {
+        }
+
+        public ProductDetails(string name, string version, bool isInstalled)
+        {
+            this.DisplayName = name;
+            this.DisplayVersion = version;
+            this.IsInstalled = isInstalled;
+        }
+        #endregion
+
+        #region Constructor
+        /// <summary>
+        /// Tries the 32-bit registry view first and the 64-bit view only when nothing was found
+        /// there, so a product present in both views reports its 32-bit details.
+        /// </summary>
+        public ProductDetails(Guid id)
+        {
+            this.Id = id;
+
+            // Check 32-bit registry
+            using (Microsoft.Win32.RegistryKey localKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry32))
+                this.IsInstalled = ReadInformation(localKey);
+
+            // Check 64-bit registry if not found
+            if (!this.IsInstalled)
+                using (Microsoft.Win32.RegistryKey localKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64))
+                    this.IsInstalled = ReadInformation(localKey);
+        }
+
+        protected bool ReadInformation(Microsoft.Win32.RegistryKey baseKey)
+        {
+            // Uninstall subkeys are named by braced GUID, e.g.
+            // "{xxxxxxxx-xxxx-xxxx-xxxx-xxxxxxxxxxxx}".
+            string name = Id.ToString("B", System.Globalization.CultureInfo.InvariantCulture);
+
+            using (Microsoft.Win32.RegistryKey productKey = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + name))
+                if (productKey != null)
+                {
+                    var row1 = productKey.GetValue("Comments");
+                    var row3 = productKey.GetValue("Contact");
+                    var row4 = productKey.GetValue("DisplayName");
+                    var row5 = productKey.GetValue("DisplayVersion");
+                    var row6 = productKey.GetValue("EstimatedSize");
+                    var row7 = productKey.GetValue("HelpLink");
+                    var row8 = productKey.GetValue("HelpTelephone");
+                    var row9 = productKey.GetValue("InstallDate");
+                    var row10 = productKey.GetValue("InstallLocation");
+                    var row11 = productKey.GetValue("InstallSource");
+                    var row12 = productKey.GetValue("Language");
+                    var row13 = productKey.GetValue("NoModify");
+                    var row14 = productKey.GetValue("NoRemove");
+                    var row15 = productKey.GetValue("NoRepair");
+                    var row16 = productKey.GetValue("ModifyPath");
+                    var row18 = productKey.GetValue("ProductID");
+                    var row19 = productKey.GetValue("Publisher");
+                    var row20 = productKey.GetValue("QuietUninstallString");
+                    var row21 = productKey.GetValue("Readme");
+                    var row22 = productKey.GetValue("UninstallString");
+                    var row23 = productKey.GetValue("URLInfoAbout");
+                    var row24 = productKey.GetValue("URLUpdateInfo");
+                    var row25 = productKey.GetValue("Version");
+                    var row26 = productKey.GetValue("VersionMajor");
+                    var row27 = productKey.GetValue("VersionMinor");
+                    var row30 = productKey.GetValue("WindowsInstaller");
+
+                    Comments = Convert.ToString(row1, System.Globalization.CultureInfo.InvariantCulture);
+                    Contact = Convert.ToString(row3, System.Globalization.CultureInfo.InvariantCulture);
+                    DisplayName = Convert.ToString(row4, System.Globalization.CultureInfo.InvariantCulture);
+                    DisplayVersion = Convert.ToString(row5, System.Globalization.CultureInfo.InvariantCulture);
+                    // Missing values convert to 0, false or null. Text values that do not parse
+                    // throw, and nothing here catches that.
+                    EstimatedSize = Convert.ToUInt32(row6, System.Globalization.CultureInfo.InvariantCulture);
+                    // An invalid or missing link leaves HelpLink null instead of failing the read.
+                    try
+                    {
+                        HelpLink = new Uri(Convert.ToString(row7, System.Globalization.CultureInfo.InvariantCulture));
+                    }
+                    catch (Exception) { }
+                    HelpTelephone = Convert.ToString(row8, System.Globalization.CultureInfo.InvariantCulture);
+
+                    if (row9 != null)
+                    {
+                        DateTime installDate;
+                        // InstallDate is stored as yyyyMMdd, e.g. "20230115". Any other format
+                        // leaves InstallDate null.
+                        if (DateTime.TryParseExact(Convert.ToString(row9, System.Globalization.CultureInfo.InvariantCulture), "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out installDate))
+                            InstallDate = installDate.Date;
+                    }
+
+                    InstallLocation = Convert.ToString(row10, System.Globalization.CultureInfo.InvariantCulture);
+                    InstallSource = Convert.ToString(row11, System.Globalization.CultureInfo.InvariantCulture);
+                    Language = Convert.ToUInt32(row12, System.Globalization.CultureInfo.InvariantCulture);
+                    NoModify = Convert.ToBoolean(row13, System.Globalization.CultureInfo.InvariantCulture);
+                    NoRemove = Convert.ToBoolean(row14, System.Globalization.CultureInfo.InvariantCulture);
+                    NoRepair = Convert.ToBoolean(row15, System.Globalization.CultureInfo.InvariantCulture);
+                    ModifyPath = Convert.ToString(row16, System.Globalization.CultureInfo.InvariantCulture);
+                    ProductID = Convert.ToString(row18, System.Globalization.CultureInfo.InvariantCulture);
+                    Publisher = Convert.ToString(row19, System.Globalization.CultureInfo.InvariantCulture);
+                    QuietUninstallString = Convert.ToString(row20, System.Globalization.CultureInfo.InvariantCulture);
+                    Readme = Convert.ToString(row21, System.Globalization.CultureInfo.InvariantCulture);
+                    UninstallString = Convert.ToString(row22, System.Globalization.CultureInfo.InvariantCulture);
+                    try
+                    {
+                        URLInfoAbout = new Uri(Convert.ToString(row23, System.Globalization.CultureInfo.InvariantCulture));
+                    }
+                    catch (Exception) { }
+                    try
+                    {
+                        URLUpdateInfo = new Uri(Convert.ToString(row24, System.Globalization.CultureInfo.InvariantCulture));
+                    }
+                    catch (Exception) { }
+
+                    // The packed DWORD puts major in the top byte and minor in the next byte, with
+                    // the build in the low 16 bits. Version's third slot takes the lowest byte and
+                    // the fourth the byte above it; e.g. 0x0A020304 gives 10.2.4.3.
+                    uint convertedValue = Convert.ToUInt32(row25, System.Globalization.CultureInfo.InvariantCulture);
+                    Version = new System.Version((byte)((convertedValue & 0xFF000000) >> 24), (byte)((convertedValue & 0xFF0000) >> 16), (byte)(convertedValue & 0xFF), (byte)((convertedValue & 0xFF00) >> 8));
+
+                    VersionMajor = Convert.ToUInt32(row26, System.Globalization.CultureInfo.InvariantCulture);
+                    VersionMinor = Convert.ToUInt32(row27, System.Globalization.CultureInfo.InvariantCulture);
+                    WindowsInstaller = Convert.ToUInt32(row30, System.Globalization.CultureInfo.InvariantCulture);
+
+                    // Version is always set once the key opens, so a found key always means
+                    // installed.
+                    return (Version != null) ? true : false;
+                }
+            return false;
+        }
+        #endregion
+
+    }
+}
