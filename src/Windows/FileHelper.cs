@@ -44,7 +44,7 @@ namespace InstalatorCore.Windows
                 }
 
                 FileVersionInfo fileVersionInfo = FileVersionInfo.GetVersionInfo(path);
-                if (string.IsNullOrEmpty(version) || fileVersionInfo.FileVersion == version || fileVersionInfo.ProductVersion == version)
+                if (!string.IsNullOrEmpty(version) && (fileVersionInfo.FileVersion == version || fileVersionInfo.ProductVersion == version))
                 {
                     _logger.Info($"Pozytywna weryfikacja pobranego pliku {path} rozmiar {fileSize} wersja {version} - sprawdzono rozmiar i wersję");
                     return true;

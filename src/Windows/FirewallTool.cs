@@ -90,10 +90,9 @@ namespace InstalatorCore.Windows
 
                 if (!string.IsNullOrEmpty(output))
                 {
-                    // Covers English and Polish netsh labels. The port is matched as a prefix, so
-                    // 80 also matches "8080"? No: only text beginning with 80, such as 8080 is
-                    // not, but 800 is.
-                    Regex ok = new Regex($@"(LocalPort:\s+{port})|(Port lokalny:\s+{port})", RegexOptions.Multiline);
+                    // Covers English and Polish netsh labels. The number must end where the port
+                    // ends, so 80 matches neither 800 nor 8080.
+                    Regex ok = new Regex($@"(LocalPort:\s+{port}\b)|(Port lokalny:\s+{port}\b)", RegexOptions.Multiline);
                     return ok.IsMatch(output);
                 }
             }

@@ -1,0 +1,93 @@
+using InstalatorCore.Configuration;
+using InstalatorCore.Download;
+using InstalatorCore.Instal;
+using InstalatorCore.Windows;
+using Microsoft.Win32;
+using System;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using Xunit;
+
+namespace InstalatorCore.Tests
+{
+    public class WindowsTests
+    {
+        [Fact]
+        public void RestartPending_TrueOnRebootRequired_FalseWhenOnlyAnIgnoredItemMatches()
+        {
+            const string rebootRequired = @"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\RebootRequired";
+            const string sessionManager = @"SYSTEM\CurrentControlSet\Control\Session Manager";
+            Registry.LocalMachine.CreateSubKey(rebootRequired).Dispose();
+            using (var key = Registry.LocalMachine.CreateSubKey(sessionManager))
+                key.SetValue("PendingFileRenameOperations", new[] { @"\??\C:\Ralsavel\kadry.tmp", "" }, RegistryValueKind.MultiString);
+
+            Assert.True(new RestartPending().Check());
+            Registry.LocalMachine.DeleteSubKeyTree(rebootRequired);
+            Assert.False(new RestartPending().Check());
+            Registry.LocalMachine.DeleteSubKeyTree(sessionManager);
+        }
+
+        [Fact]
+        public void TlsEnabler_Install_DownloadsTheUpdateRunsWusaAndSetsTheRegistry()
+        {
+            ComponentCheckTests.SetWindows("7601", "Client");
+            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Internet Settings\WinHttp", false);
+            var previousProxy = WebRequest.DefaultWebProxy;
+            using (var server = new LocalServer(request => "update"))
+                try
+                {
+                    WebRequest.DefaultWebProxy = new WebProxy(server.Url);
+                    var tlsEnabler = new TlsEnabler(new RegistryCheck(), new Downloader(), new InstallationService());
+                    var completed = new ManualResetEventSlim();
+                    int? status = null;
+                    tlsEnabler.InstallationComplete += (sender, e) => { status = e.Status; completed.Set(); };
+
+                    Assert.True(tlsEnabler.CheckInstallationRequired());
+                    tlsEnabler.Install();
+
+                    Assert.True(completed.Wait(20000));
+                    Assert.Equal(0, status);
+                    Assert.StartsWith("http://storage.example/storage/Dot_Net/windows6.1-kb3140245-", server.Requests.Single().Url);
+                    Assert.False(tlsEnabler.CheckInstallationRequired());
+                }
+                finally
+                {
+                    WebRequest.DefaultWebProxy = previousProxy;
+                }
+        }
+
+        [Fact]
+        public void TlsEnabler_DotNet4AndCertificateAuthorityChecks()
+        {
+            var registryCheck = new RegistryCheck();
+            var tlsEnabler = new TlsEnabler(registryCheck, new Downloader(), new InstallationService());
+            var previousData = ProgramMode.ProductionData;
+            using (var server = new LocalServer(request => "[]"))
+                try
+                {
+                    Assert.True(tlsEnabler.EnableTlsForDotNet4());
+                    Assert.Equal("1", registryCheck.GetRegistryKeyValue(RegistryHive.LocalMachine, @"SOFTWARE\Microsoft\.NETFramework\v4.0.30319", "SystemDefaultTlsVersions"));
+                    ProgramMode.ProductionData = server.Url;
+                    Assert.True(tlsEnabler.CheckCertificateAuthInstalled());
+                    ProgramMode.ProductionData = $"http://127.0.0.1:{TestFiles.FreePort()}/";
+                    Assert.False(tlsEnabler.CheckCertificateAuthInstalled());
+                }
+                finally
+                {
+                    ProgramMode.ProductionData = previousData;
+                }
+        }
+
+        [Fact]
+        public void WindowsService_EmptyNamesGiveNothing_LookupsNeedTheServiceManager()
+        {
+            Assert.Null(WindowsService.GetSqlService(""));
+            Assert.Null(WindowsService.GetServiceByName(null));
+            Assert.False(WindowsService.ChangeStartupMode(null, WindowsService.ServiceStartMode.Automatic));
+            Assert.Equal(WindowsService.ServiceStartMode.Undefined, WindowsService.GetSqlServiceStartMode(null, new RegistryCheck()));
+            // Mono has no Windows service manager: the lookup stops there.
+            Assert.Throws<NotImplementedException>(() => WindowsService.GetSqlService("SQLEXPRESS"));
+        }
+    }
+}
