@@ -41,13 +41,19 @@ namespace InstalatorCore.Windows
             return packed;
         }
 
+        /// <summary>
+        /// Null when the key or the value is missing.
+        /// </summary>
         public string GetRegistryKeyValue(RegistryHive registryHive, string subKey, string valueName)
-            => Read(registryHive, subKey, key => Convert.ToString(key.GetValue(valueName), CultureInfo.InvariantCulture), null);
+            => Read(registryHive, subKey, key => AsString(key.GetValue(valueName)), null);
 
         public Dictionary<string, string> GetRegistrySubKeyAllValues(string subkey)
             => Read(RegistryHive.LocalMachine, subkey,
-                key => key.GetValueNames().ToDictionary(p => p, p => Convert.ToString(key.GetValue(p), CultureInfo.InvariantCulture)),
+                key => key.GetValueNames().ToDictionary(p => p, p => AsString(key.GetValue(p))),
                 new Dictionary<string, string>());
+
+        private static string AsString(object value)
+            => value == null ? null : Convert.ToString(value, CultureInfo.InvariantCulture);
 
         public List<string> GetRegistrySubKeyAllKeys(string subkey)
             => Read(RegistryHive.LocalMachine, subkey, key => key.GetSubKeyNames().ToList(), new List<string>());

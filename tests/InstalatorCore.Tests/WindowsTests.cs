@@ -66,6 +66,8 @@ namespace InstalatorCore.Tests
             using (var server = new LocalServer(request => "[]"))
                 try
                 {
+                    // The key alone, without the value, must not count as enabled.
+                    Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\.NETFramework\v4.0.30319").Dispose();
                     Assert.True(tlsEnabler.EnableTlsForDotNet4());
                     Assert.Equal("1", registryCheck.GetRegistryKeyValue(RegistryHive.LocalMachine, @"SOFTWARE\Microsoft\.NETFramework\v4.0.30319", "SystemDefaultTlsVersions"));
                     ProgramMode.ProductionData = server.Url;
