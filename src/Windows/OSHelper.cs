@@ -16,11 +16,12 @@ namespace InstalatorCore.Windows
         /// <summary>
         /// Empty when the build is not in the registry.
         /// </summary>
-        public static string GetWindowsBuild()
-            => new RegistryCheck().GetRegistryKeyValue(RegistryHive.LocalMachine, CurrentVersionPath, "CurrentBuildNumber") ?? "";
+        public static string GetWindowsBuild() => CurrentVersionValue("CurrentBuildNumber");
 
-        public static bool IsWindowsServer()
-            => (new RegistryCheck().GetRegistryKeyValue(RegistryHive.LocalMachine, CurrentVersionPath, "InstallationType") ?? "").Contains("Server");
+        public static bool IsWindowsServer() => CurrentVersionValue("InstallationType").Contains("Server");
+
+        private static string CurrentVersionValue(string valueName)
+            => new RegistryCheck().GetRegistryKeyValue(RegistryHive.LocalMachine, CurrentVersionPath, valueName) ?? "";
 
         public static Process[] CheckProcessRunning(string name) => Process.GetProcessesByName(name);
 
