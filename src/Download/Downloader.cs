@@ -21,6 +21,8 @@ namespace InstalatorCore.Download
         private readonly WebClient webClient = new WebClient();
         private readonly Timer timeoutTimer;
         private readonly Stopwatch stopwatch = new Stopwatch();
+        private readonly object timeoutLock = new object();
+        private bool downloading;
 
         public event EventHandler<DownloadProgressChangedEventArgs> DownloadProgress;
         public event EventHandler<AsyncCompletedEventArgs> DownloadCompleted;
@@ -88,7 +90,9 @@ namespace InstalatorCore.Download
 
         private void WebClient_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
-            timeoutTimer.Change(NoProgressTimeout, Timeout.InfiniteTimeSpan);
+            lock (timeoutLock)
+                if (downloading)
+                    timeoutTimer.Change(NoProgressTimeout, Timeout.InfiniteTimeSpan);
             var bytesPerSecond = e.BytesReceived / stopwatch.Elapsed.TotalSeconds;
             DownloadProgress?.Invoke(this, e);
             DownloadSpeed?.Invoke(this, new DownloadSpeedEventArgs(bytesPerSecond));
@@ -98,10 +102,21 @@ namespace InstalatorCore.Download
         private void StartTimeout()
         {
             stopwatch.Restart();
-            timeoutTimer.Change(NoProgressTimeout, Timeout.InfiniteTimeSpan);
+            lock (timeoutLock)
+            {
+                downloading = true;
+                timeoutTimer.Change(NoProgressTimeout, Timeout.InfiniteTimeSpan);
+            }
         }
 
-        private void StopTimeout() => timeoutTimer.Change(Timeout.Infinite, Timeout.Infinite);
+        private void StopTimeout()
+        {
+            lock (timeoutLock)
+            {
+                downloading = false;
+                timeoutTimer.Change(Timeout.Infinite, Timeout.Infinite);
+            }
+        }
 
         private void OnTimeout()
         {

@@ -78,6 +78,8 @@ namespace InstalatorCore.Tests
             Assert.False(componentCheck.IsInstallable(Version(3, true), windowsTypes));
             Assert.True(componentCheck.IsInstallable(Version(2, true), windowsTypes));
             Assert.Equal(!Environment.Is64BitOperatingSystem, componentCheck.IsInstallable(Version(2, false), windowsTypes));
+            SetWindows("10240", "Client");
+            Assert.True(new ComponentCheck(new RegistryCheck()).IsInstallable(Version(3, true), windowsTypes));
         }
 
         [Fact]

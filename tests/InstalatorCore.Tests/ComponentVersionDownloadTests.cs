@@ -30,7 +30,7 @@ namespace InstalatorCore.Tests
                 var temporaryPath = download.Download(version);
 
                 Assert.True(completed.Wait(10000));
-                Assert.True(progressed);
+                Assert.True(TestFiles.Eventually(() => progressed));
                 Assert.Equal(Path.Combine(download.DownloadFolder, "Kadry", "kadry.exetmp"), temporaryPath);
                 Assert.Equal("installer", File.ReadAllText(temporaryPath));
                 Assert.Empty(download.ValidateDownloads(new List<ComponentVersion> { version }));

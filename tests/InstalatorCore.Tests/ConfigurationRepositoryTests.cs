@@ -113,7 +113,7 @@ namespace InstalatorCore.Tests
 
                 Assert.Equal("/RalsavelDB.json", server.Requests.Single().Url);
                 Assert.Equal(Catalog, restore.Saved);
-                Assert.True(qualityReported);
+                Assert.True(TestFiles.Eventually(() => qualityReported));
                 var downloadPath = ProgramConfiguration.Instance.ReadConfiguration().DownloadPath;
                 Assert.Equal(Path.Combine(downloadPath, "Kadry", "kadry.exe"), configuration.Component[0].ComponentVersion[0].Installation.LocalPath);
             }

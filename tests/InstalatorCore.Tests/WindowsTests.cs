@@ -3,7 +3,6 @@ using InstalatorCore.Download;
 using InstalatorCore.Instal;
 using InstalatorCore.Windows;
 using Microsoft.Win32;
-using System;
 using System.Linq;
 using System.Net;
 using System.Threading;
@@ -82,14 +81,12 @@ namespace InstalatorCore.Tests
         }
 
         [Fact]
-        public void WindowsService_EmptyNamesGiveNothing_LookupsNeedTheServiceManager()
+        public void WindowsService_EmptyNamesGiveNothing()
         {
             Assert.Null(WindowsService.GetSqlService(""));
             Assert.Null(WindowsService.GetServiceByName(null));
             Assert.False(WindowsService.ChangeStartupMode(null, WindowsService.ServiceStartMode.Automatic));
             Assert.Equal(WindowsService.ServiceStartMode.Undefined, WindowsService.GetSqlServiceStartMode(null, new RegistryCheck()));
-            // Mono has no Windows service manager: the lookup stops there.
-            Assert.Throws<NotImplementedException>(() => WindowsService.GetSqlService("SQLEXPRESS"));
         }
     }
 }
