@@ -30,8 +30,8 @@ namespace InstalatorCore.Commons
         public IList<MethodCallParameter> Parameters { get; private set; } = new List<MethodCallParameter>();
 
         /// <summary>
-        /// The 100 is only the initial capacity. The queue is never emptied, so each send carries
-        /// all events since startup.
+        /// The 100 is only the initial capacity. The queue is emptied once the API has taken it, so
+        /// each send carries the events since the last one.
         /// </summary>
         private Queue<LogMessage> Buffer = new Queue<LogMessage>(100);
 
@@ -69,6 +69,7 @@ namespace InstalatorCore.Commons
                 _logger.Debug("Nie udało się wysłać logów do api - " + response.ErrorMessage);
                 return;
             }
+            buffer.Clear();
             _logger.Debug($"wysłano {index++} log {response.StatusCode} - {logMssg.Message}");
             _logger.Debug("Wysłano logi do api");
         }
@@ -88,9 +89,8 @@ namespace InstalatorCore.Commons
                 result.Dotnet = m.Dotnet;
                 result.Memory = m.Memory;
                 result.Level = "ERROR";
-                // Each line's timestamp is shifted back two hours before formatting. The Level is
-                // always forced to ERROR.
-                result.Message += $"{m.Date.AddHours(-2):yyyy-MM-dd HH:mm:ss.ffff} {m.Message} {Environment.NewLine}";
+                // Each line's timestamp is given in UTC. The Level is always forced to ERROR.
+                result.Message += $"{m.Date.ToUniversalTime():yyyy-MM-dd HH:mm:ss.ffff} {m.Message} {Environment.NewLine}";
                 // Scalar fields end up with the values of the last message, while Email, Phone,
                 // Nip and User keep the last non-empty value.
                 if (!string.IsNullOrEmpty(m.Exception))

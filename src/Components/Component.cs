@@ -197,10 +197,9 @@ namespace InstalatorCore.Components
                     catch (Exception) { }
 
                     // The packed DWORD puts major in the top byte and minor in the next byte, with
-                    // the build in the low 16 bits. Version's third slot takes the lowest byte and
-                    // the fourth the byte above it; e.g. 0x0A020304 gives 10.2.4.3.
+                    // the build in the low 16 bits; e.g. 0x0A020304 gives 10.2.772.
                     uint convertedValue = Convert.ToUInt32(row25, System.Globalization.CultureInfo.InvariantCulture);
-                    Version = new System.Version((byte)((convertedValue & 0xFF000000) >> 24), (byte)((convertedValue & 0xFF0000) >> 16), (byte)(convertedValue & 0xFF), (byte)((convertedValue & 0xFF00) >> 8));
+                    Version = new System.Version((byte)((convertedValue & 0xFF000000) >> 24), (byte)((convertedValue & 0xFF0000) >> 16), (ushort)(convertedValue & 0xFFFF));
 
                     VersionMajor = Convert.ToUInt32(row26, System.Globalization.CultureInfo.InvariantCulture);
                     VersionMinor = Convert.ToUInt32(row27, System.Globalization.CultureInfo.InvariantCulture);

@@ -102,9 +102,9 @@ namespace InstalatorCore.Components
             FileInfo fileInfo = new FileInfo(expandedPath);
             if (commandValue == "Version")
             {
-                // ProductVersion may be null for files without version resources;
-                // CompareResultValue then returns false.
-                var productVersion = FileVersionInfo.GetVersionInfo(expandedPath).ProductVersion;
+                // ProductVersion is null for a missing file and may be null or empty for files
+                // without version resources; CompareResultValue then returns false.
+                var productVersion = fileInfo.Exists ? FileVersionInfo.GetVersionInfo(expandedPath).ProductVersion : null;
                 return CompareResultValue(productVersion, commandResult, comparision);
             }
             else if (commandValue == "Exists")
@@ -174,18 +174,20 @@ namespace InstalatorCore.Components
             return OSHelper.CheckProcessRunning(symbol);
         }
         /// <summary>
-        /// Comparison is ordinal-free text comparison, not numeric: "10.0" sorts before "9.0", so
-        /// LT/GT on versions follow string order.
+        /// Two version numbers compare by number, so "10.0" sorts after "9.0"; any other values
+        /// compare as text.
         /// </summary>
         private bool CompareResultValue(string value, string expected, string comparision)
         {
             if (!string.IsNullOrEmpty(value))
             {
-                var result = string.Compare(value, expected, StringComparison.InvariantCultureIgnoreCase);
+                var result = Version.TryParse(value, out var valueVersion) && Version.TryParse(expected, out var expectedVersion)
+                    ? valueVersion.CompareTo(expectedVersion)
+                    : string.Compare(value, expected, StringComparison.InvariantCultureIgnoreCase);
                 switch (comparision)
                 {
                     case "LT": //<
-                        // Only -1 and 1 are tested, matching what string.Compare returns here; an
+                        // Only -1 and 1 are tested, matching what the comparisons return here; an
                         // unknown operator or empty value gives false.
                         return result == -1;
                     case "GT": //>

@@ -26,9 +26,8 @@ namespace InstalatorCore.Components
             {
                 _logger.Info($"Rozpakowywanie pliku {path} do {Path}");
                 zip.Password = "ZIP_PASSWORD_PLACEHOLDER";
-                // ExtractAll does not overwrite by default, so existing files left from a previous
-                // run can make extraction throw.
-                zip.ExtractAll(Path);
+                // Files left in the folder by a previous run are overwritten.
+                zip.ExtractAll(Path, ExtractExistingFileAction.OverwriteSilently);
                 _logger.Info($"Zakończono rozpakowywanie pliku {path} do {Path}");
             }
             return Path;

@@ -23,6 +23,7 @@ namespace InstalatorCore.Configuration
         private IConfigurationRepositoryRestore _configurationRepositoryRestore;
         private static readonly ILogger _logger = LogManager.GetCurrentClassLogger();
         private Downloader downloader;
+        private EventHandler<DownloadQualityEventArgs> downloadQualityHandler;
         private CatalogConfiguration catalogConfiguration;
         public InstallerConfiguration InstallerConfiguration { get; set; }
         /// <summary>
@@ -97,12 +98,13 @@ namespace InstalatorCore.Configuration
                 return;
             }
 
-            // Subscribing on every call adds another handler if LoadRemote runs again before a
-            // download completes; the handler removes itself only on success.
+            // The handlers of an earlier call are removed first, so each is subscribed once.
+            downloader.DownloadStringCompleted -= Downloader_DownloadStringCompleted;
             downloader.DownloadStringCompleted += Downloader_DownloadStringCompleted;
             downloader.DownloadStringAsync(ProgramMode.GetDataUrl(), Encoding.UTF8);
+            downloader.DownloadQuality -= downloadQualityHandler;
             if(downloadQuality != null)
-                downloader.DownloadQuality += (sender, args) => downloadQuality?.Invoke(args);
+                downloader.DownloadQuality += downloadQualityHandler = (sender, args) => downloadQuality?.Invoke(args);
         }
 
         private void Downloader_DownloadStringCompleted(object sender, DownloadStringCompletedEventArgs e)
@@ -129,6 +131,7 @@ namespace InstalatorCore.Configuration
             catch (Exception ex)
             {
                 _logger.Error(ex, "Nie udało się wczytać zdalnej konfiguracji RalsavelDB.json - " + ex.Message);
+                OnFailed(ex);
             }
         }
 
@@ -137,9 +140,8 @@ namespace InstalatorCore.Configuration
         /// </summary>
         public IEnumerable<Component> SelectAllComponents()
         {
-            // The list is cached on first use and not refreshed when InstallerConfiguration is
-            // replaced by a later load.
-            if (components == null && InstallerConfiguration != null)
+            // The list follows InstallerConfiguration, so a later load replaces it.
+            if (InstallerConfiguration != null)
             {
                 components = InstallerConfiguration.Component;
             }

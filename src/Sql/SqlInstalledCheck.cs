@@ -83,9 +83,11 @@ namespace InstalatorCore.Sql
         {
             if (sqlInstance == null)
                 return CandidateStatus.Candidate_Undetermined;
-            // Versions are compared as strings, character by character. For example "9.0" sorts
-            // above "15.0", so both values must share the same digit widths.
-            if (String.Compare(sqlInstance.PatchLevel, sqlInstanceMinAllowedVersion, System.Globalization.CultureInfo.InvariantCulture, CompareOptions.OrdinalIgnoreCase) < 0)
+            // Version numbers compare by number, so "9.0" sorts below "15.0"; other values compare
+            // as strings, character by character.
+            if (Version.TryParse(sqlInstance.PatchLevel, out var patchLevel) && Version.TryParse(sqlInstanceMinAllowedVersion, out var minAllowedVersion)
+                ? patchLevel < minAllowedVersion
+                : String.Compare(sqlInstance.PatchLevel, sqlInstanceMinAllowedVersion, System.Globalization.CultureInfo.InvariantCulture, CompareOptions.OrdinalIgnoreCase) < 0)
                 return CandidateStatus.SQL_Server_Version_Is_Too_Low;
             // Edition matching is a case-sensitive substring check. An empty allowed list rejects
             // every instance.

@@ -56,14 +56,16 @@ namespace InstalatorCore.Windows
         {
             try
             {
+                if (e.Error != null || e.Cancelled)
+                    throw new ApplicationException("Nie udało się pobrać poprawki tls", e.Error);
                 var arguments = "\"" + targetPath + "\" /quiet /norestart";
                 var result = _installer.Install("wusa.exe", arguments, true, 30);
                 if (result == null)
                 {
                     throw new ApplicationException("Nie udało się zainstalować KB narzędziem wusa.exe - timeout");
                 }
-                var updateRegistryResult = UpdateRegistry();
-                if ((result == 0 || result == 3010 || result == 2359302) && updateRegistryResult)
+                // The registry is set only after wusa installed the update.
+                if ((result == 0 || result == 3010 || result == 2359302) && UpdateRegistry())
                 {
                     InstallationComplete?.Invoke(this, new InstallationCompletedEventArgs(0));
                 }
@@ -83,7 +85,7 @@ namespace InstalatorCore.Windows
         {
             var regVal = _registryCheck.GetRegistryKeyValue(RegistryHive.LocalMachine,
                                @"SOFTWARE\Microsoft\.NETFramework\v4.0.30319", "SchUseStrongCrypto");
-            if (regVal != null)
+            if (regVal == "1")
             {
                 return true;
             }

@@ -13,7 +13,8 @@ namespace InstalatorCore.Windows
     {
         /// <summary>
         /// Numbers 2, 3 and 4 match the registry Start values and the start types passed to
-        /// ChangeServiceConfig. 0 marks an unreadable mode.
+        /// ChangeServiceConfig; AutomaticDelayed is set as 2 with the delayed-start flag. 0 marks an
+        /// unreadable mode.
         /// </summary>
         public enum ServiceStartMode
         {
@@ -95,6 +96,7 @@ namespace InstalatorCore.Windows
             private const uint SERVICE_QUERY_CONFIG = 0x00000001;
             private const uint SERVICE_CHANGE_CONFIG = 0x00000002;
             private const uint SC_MANAGER_ALL_ACCESS = 0x000F003F;
+            private const uint SERVICE_CONFIG_DELAYED_AUTO_START_INFO = 3;
 
             [DllImport("advapi32.dll", EntryPoint = "ChangeServiceConfig", CharSet = CharSet.Unicode, SetLastError = true)]
             [return: MarshalAs(UnmanagedType.Bool)]
@@ -102,6 +104,13 @@ namespace InstalatorCore.Windows
                 UInt32 nServiceType, UInt32 nStartType, UInt32 nErrorControl, string lpBinaryPathName,
                 string lpLoadOrderGroup, IntPtr lpdwTagId, [In] char[] lpDependencies, string lpServiceStartName,
                 string lpPassword, string lpDisplayName);
+
+            /// <summary>
+            /// lpInfo points to SERVICE_DELAYED_AUTO_START_INFO, whose only field is a BOOL.
+            /// </summary>
+            [DllImport("advapi32.dll", EntryPoint = "ChangeServiceConfig2", CharSet = CharSet.Unicode, SetLastError = true)]
+            [return: MarshalAs(UnmanagedType.Bool)]
+            private static extern bool ChangeServiceConfig2(IntPtr hService, uint dwInfoLevel, ref int lpInfo);
 
             [DllImport("advapi32.dll", EntryPoint = "OpenService", CharSet = CharSet.Auto, SetLastError = true)]
             private static extern IntPtr OpenService(IntPtr hSCManager, string lpServiceName,
@@ -134,11 +143,12 @@ namespace InstalatorCore.Windows
                 }
 
                 // Only the start type changes. The cast sends the enum number straight through as
-                // the Win32 start type.
+                // the Win32 start type, except AutomaticDelayed, which is automatic start with the
+                // delayed flag set below.
                 var result = ChangeServiceConfig(
                     serviceHandle,
                     SERVICE_NO_CHANGE,
-                    (uint)mode,
+                    mode == ServiceStartMode.AutomaticDelayed ? (uint)ServiceStartMode.Automatic : (uint)mode,
                     SERVICE_NO_CHANGE,
                     null,
                     null,
@@ -147,6 +157,9 @@ namespace InstalatorCore.Windows
                     null,
                     null,
                     null);
+                var delayed = 1;
+                if (result && mode == ServiceStartMode.AutomaticDelayed)
+                    result = ChangeServiceConfig2(serviceHandle, SERVICE_CONFIG_DELAYED_AUTO_START_INFO, ref delayed);
 
                 if (result == false)
                 {

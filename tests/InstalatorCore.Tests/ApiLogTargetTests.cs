@@ -35,6 +35,9 @@ namespace InstalatorCore.Tests
                 Assert.Equal("Bearer t0k3n", server.Requests[1].Authorization);
                 Assert.Contains("Pobieranie katalogu", server.Requests[1].Body);
                 Assert.Contains("Instalacja nie powiodła się", server.Requests[1].Body);
+                logger.Log(error);
+                Assert.Equal(3, server.Requests.Count);
+                Assert.DoesNotContain("Pobieranie katalogu", server.Requests[2].Body);
             }
         }
     }

@@ -38,7 +38,10 @@ namespace InstalatorCore.Tests
             using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Classes\Installer\UpgradeCodes\87654321DCBA10FE32547698BADCFE10"))
                 key.SetValue("D3C2B1A0F5E4170628394A5B6C7D8E9F", "");
             using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + productCode.ToString("B")))
+            {
                 key.SetValue("DisplayName", "Ralsavel Kadry");
+                key.SetValue("Version", 0x0A020304);
+            }
             using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Ralsavel\Kadry"))
                 key.SetValue("Version", "2.1.0");
 
@@ -51,8 +54,10 @@ namespace InstalatorCore.Tests
 
             Assert.Equal(productCode, byUpgradeCode.Id);
             Assert.Equal("Ralsavel Kadry", byUpgradeCode.DisplayName);
+            Assert.Equal(new Version(10, 2, 772), byUpgradeCode.Version);
             Assert.True(byCommand.IsInstalled);
             Assert.Equal("2.1.0", byCommand.DisplayVersion);
+            Assert.Single(componentCheck.CheckInstalled(new ComponentVersion { CheckCommand = new List<CheckCommand> { Command(3, @"SOFTWARE\Ralsavel\Kadry", "Version", "10.0", "LT") } }));
             Assert.Empty(componentCheck.CheckInstalled(new ComponentVersion { UpgradeCode = Guid.NewGuid() }));
         }
 
@@ -66,6 +71,7 @@ namespace InstalatorCore.Tests
             Assert.Single(componentCheck.CheckInstalled(new ComponentVersion { CheckCommand = new List<CheckCommand> { failing, Command(4, file, "Exists") } }));
             Assert.Empty(componentCheck.CheckInstalled(new ComponentVersion { CheckCommand = new List<CheckCommand> { failing, Command(4, file + ".old", "Exists") } }));
             Assert.Empty(componentCheck.CheckInstalled(new ComponentVersion { CheckCommand = new List<CheckCommand> { Command(4, file, "Size") } }));
+            Assert.Empty(componentCheck.CheckInstalled(new ComponentVersion { CheckCommand = new List<CheckCommand> { Command(4, file + ".old", "Version", "1.0", "GE") } }));
         }
 
         [Fact]

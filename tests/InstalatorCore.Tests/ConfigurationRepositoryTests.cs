@@ -134,12 +134,18 @@ namespace InstalatorCore.Tests
         }
 
         [Fact]
-        public void LoadRemote_DownloadError_RaisesFailed()
+        public void LoadRemote_DownloadOrFormatError_RaisesFailed()
         {
             ProgramMode.ProductionData = $"http://127.0.0.1:{TestFiles.FreePort()}/RalsavelDB.json";
             var repository = new ConfigurationRepository(restore);
 
             Assert.Throws<AggregateException>(() => Loaded(repository, () => repository.LoadRemote()));
+            using (var server = new LocalServer(request => "<html>"))
+            {
+                ProgramMode.ProductionData = server.Url;
+                repository = new ConfigurationRepository(restore);
+                Assert.Throws<AggregateException>(() => Loaded(repository, () => repository.LoadRemote()));
+            }
             Assert.Null(restore.Saved);
         }
 

@@ -53,6 +53,7 @@ namespace InstalatorCore.Tests
             }
 
             var extracted = Path.Combine(new SxsUnzip().Unzip(package), entry);
+            new SxsUnzip().Unzip(package);
 
             Assert.Equal("side by side", File.ReadAllText(extracted));
             File.Delete(extracted);

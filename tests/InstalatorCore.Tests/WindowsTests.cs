@@ -33,21 +33,30 @@ namespace InstalatorCore.Tests
             ComponentCheckTests.SetWindows("7601", "Client");
             Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Internet Settings\WinHttp", false);
             var previousProxy = WebRequest.DefaultWebProxy;
-            using (var server = new LocalServer(request => "update"))
+            var update = "";
+            using (var server = new LocalServer(request => update))
                 try
                 {
                     WebRequest.DefaultWebProxy = new WebProxy(server.Url);
                     var tlsEnabler = new TlsEnabler(new RegistryCheck(), new Downloader(), new InstallationService());
-                    var completed = new ManualResetEventSlim();
+                    var completed = new AutoResetEvent(false);
                     int? status = null;
                     tlsEnabler.InstallationComplete += (sender, e) => { status = e.Status; completed.Set(); };
 
                     Assert.True(tlsEnabler.CheckInstallationRequired());
+                    // wusa refuses an empty update, and then the registry stays as it was.
+                    tlsEnabler.Install();
+                    Assert.True(completed.WaitOne(20000));
+                    Assert.Equal(1, status);
+                    Assert.True(tlsEnabler.CheckInstallationRequired());
+
+                    update = "update";
                     tlsEnabler.Install();
 
-                    Assert.True(completed.Wait(20000));
+                    Assert.True(completed.WaitOne(20000));
                     Assert.Equal(0, status);
-                    Assert.StartsWith("http://storage.example/storage/Dot_Net/windows6.1-kb3140245-", server.Requests.Single().Url);
+                    Assert.Equal(2, server.Requests.Count);
+                    Assert.All(server.Requests, p => Assert.StartsWith("http://storage.example/storage/Dot_Net/windows6.1-kb3140245-", p.Url));
                     Assert.False(tlsEnabler.CheckInstallationRequired());
                 }
                 finally
