@@ -122,92 +122,66 @@ namespace InstalatorCore.Components
             using (Microsoft.Win32.RegistryKey productKey = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + name))
                 if (productKey != null)
                 {
-                    var row1 = productKey.GetValue("Comments");
-                    var row3 = productKey.GetValue("Contact");
-                    var row4 = productKey.GetValue("DisplayName");
-                    var row5 = productKey.GetValue("DisplayVersion");
-                    var row6 = productKey.GetValue("EstimatedSize");
-                    var row7 = productKey.GetValue("HelpLink");
-                    var row8 = productKey.GetValue("HelpTelephone");
-                    var row9 = productKey.GetValue("InstallDate");
-                    var row10 = productKey.GetValue("InstallLocation");
-                    var row11 = productKey.GetValue("InstallSource");
-                    var row12 = productKey.GetValue("Language");
-                    var row13 = productKey.GetValue("NoModify");
-                    var row14 = productKey.GetValue("NoRemove");
-                    var row15 = productKey.GetValue("NoRepair");
-                    var row16 = productKey.GetValue("ModifyPath");
-                    var row18 = productKey.GetValue("ProductID");
-                    var row19 = productKey.GetValue("Publisher");
-                    var row20 = productKey.GetValue("QuietUninstallString");
-                    var row21 = productKey.GetValue("Readme");
-                    var row22 = productKey.GetValue("UninstallString");
-                    var row23 = productKey.GetValue("URLInfoAbout");
-                    var row24 = productKey.GetValue("URLUpdateInfo");
-                    var row25 = productKey.GetValue("Version");
-                    var row26 = productKey.GetValue("VersionMajor");
-                    var row27 = productKey.GetValue("VersionMinor");
-                    var row30 = productKey.GetValue("WindowsInstaller");
-
-                    Comments = Convert.ToString(row1, System.Globalization.CultureInfo.InvariantCulture);
-                    Contact = Convert.ToString(row3, System.Globalization.CultureInfo.InvariantCulture);
-                    DisplayName = Convert.ToString(row4, System.Globalization.CultureInfo.InvariantCulture);
-                    DisplayVersion = Convert.ToString(row5, System.Globalization.CultureInfo.InvariantCulture);
+                    Comments = Convert.ToString(productKey.GetValue("Comments"), System.Globalization.CultureInfo.InvariantCulture);
+                    Contact = Convert.ToString(productKey.GetValue("Contact"), System.Globalization.CultureInfo.InvariantCulture);
+                    DisplayName = Convert.ToString(productKey.GetValue("DisplayName"), System.Globalization.CultureInfo.InvariantCulture);
+                    DisplayVersion = Convert.ToString(productKey.GetValue("DisplayVersion"), System.Globalization.CultureInfo.InvariantCulture);
                     // Missing values convert to 0, false or null. Text values that do not parse
                     // throw, and nothing here catches that.
-                    EstimatedSize = Convert.ToUInt32(row6, System.Globalization.CultureInfo.InvariantCulture);
+                    EstimatedSize = Convert.ToUInt32(productKey.GetValue("EstimatedSize"), System.Globalization.CultureInfo.InvariantCulture);
                     // An invalid or missing link leaves HelpLink null instead of failing the read.
                     try
                     {
-                        HelpLink = new Uri(Convert.ToString(row7, System.Globalization.CultureInfo.InvariantCulture));
+                        HelpLink = new Uri(Convert.ToString(productKey.GetValue("HelpLink"), System.Globalization.CultureInfo.InvariantCulture));
                     }
                     catch (Exception) { }
-                    HelpTelephone = Convert.ToString(row8, System.Globalization.CultureInfo.InvariantCulture);
+                    HelpTelephone = Convert.ToString(productKey.GetValue("HelpTelephone"), System.Globalization.CultureInfo.InvariantCulture);
 
-                    if (row9 != null)
+                    var installDateValue = productKey.GetValue("InstallDate");
+                    if (installDateValue != null)
                     {
                         DateTime installDate;
                         // InstallDate is stored as yyyyMMdd, e.g. "20230115". Any other format
                         // leaves InstallDate null.
-                        if (DateTime.TryParseExact(Convert.ToString(row9, System.Globalization.CultureInfo.InvariantCulture), "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out installDate))
+                        if (DateTime.TryParseExact(Convert.ToString(installDateValue, System.Globalization.CultureInfo.InvariantCulture), "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out installDate))
                             InstallDate = installDate.Date;
                     }
 
-                    InstallLocation = Convert.ToString(row10, System.Globalization.CultureInfo.InvariantCulture);
-                    InstallSource = Convert.ToString(row11, System.Globalization.CultureInfo.InvariantCulture);
-                    Language = Convert.ToUInt32(row12, System.Globalization.CultureInfo.InvariantCulture);
-                    NoModify = Convert.ToBoolean(row13, System.Globalization.CultureInfo.InvariantCulture);
-                    NoRemove = Convert.ToBoolean(row14, System.Globalization.CultureInfo.InvariantCulture);
-                    NoRepair = Convert.ToBoolean(row15, System.Globalization.CultureInfo.InvariantCulture);
-                    ModifyPath = Convert.ToString(row16, System.Globalization.CultureInfo.InvariantCulture);
-                    ProductID = Convert.ToString(row18, System.Globalization.CultureInfo.InvariantCulture);
-                    Publisher = Convert.ToString(row19, System.Globalization.CultureInfo.InvariantCulture);
-                    QuietUninstallString = Convert.ToString(row20, System.Globalization.CultureInfo.InvariantCulture);
-                    Readme = Convert.ToString(row21, System.Globalization.CultureInfo.InvariantCulture);
-                    UninstallString = Convert.ToString(row22, System.Globalization.CultureInfo.InvariantCulture);
+                    InstallLocation = Convert.ToString(productKey.GetValue("InstallLocation"), System.Globalization.CultureInfo.InvariantCulture);
+                    InstallSource = Convert.ToString(productKey.GetValue("InstallSource"), System.Globalization.CultureInfo.InvariantCulture);
+                    Language = Convert.ToUInt32(productKey.GetValue("Language"), System.Globalization.CultureInfo.InvariantCulture);
+                    NoModify = Convert.ToBoolean(productKey.GetValue("NoModify"), System.Globalization.CultureInfo.InvariantCulture);
+                    NoRemove = Convert.ToBoolean(productKey.GetValue("NoRemove"), System.Globalization.CultureInfo.InvariantCulture);
+                    NoRepair = Convert.ToBoolean(productKey.GetValue("NoRepair"), System.Globalization.CultureInfo.InvariantCulture);
+                    ModifyPath = Convert.ToString(productKey.GetValue("ModifyPath"), System.Globalization.CultureInfo.InvariantCulture);
+                    ProductID = Convert.ToString(productKey.GetValue("ProductID"), System.Globalization.CultureInfo.InvariantCulture);
+                    Publisher = Convert.ToString(productKey.GetValue("Publisher"), System.Globalization.CultureInfo.InvariantCulture);
+                    QuietUninstallString = Convert.ToString(productKey.GetValue("QuietUninstallString"), System.Globalization.CultureInfo.InvariantCulture);
+                    Readme = Convert.ToString(productKey.GetValue("Readme"), System.Globalization.CultureInfo.InvariantCulture);
+                    UninstallString = Convert.ToString(productKey.GetValue("UninstallString"), System.Globalization.CultureInfo.InvariantCulture);
                     try
                     {
-                        URLInfoAbout = new Uri(Convert.ToString(row23, System.Globalization.CultureInfo.InvariantCulture));
+                        URLInfoAbout = new Uri(Convert.ToString(productKey.GetValue("URLInfoAbout"), System.Globalization.CultureInfo.InvariantCulture));
                     }
                     catch (Exception) { }
                     try
                     {
-                        URLUpdateInfo = new Uri(Convert.ToString(row24, System.Globalization.CultureInfo.InvariantCulture));
+                        URLUpdateInfo = new Uri(Convert.ToString(productKey.GetValue("URLUpdateInfo"), System.Globalization.CultureInfo.InvariantCulture));
                     }
                     catch (Exception) { }
 
                     // The packed DWORD puts major in the top byte and minor in the next byte, with
                     // the build in the low 16 bits; e.g. 0x0A020304 gives 10.2.772.
-                    uint convertedValue = Convert.ToUInt32(row25, System.Globalization.CultureInfo.InvariantCulture);
+                    uint convertedValue = Convert.ToUInt32(productKey.GetValue("Version"), System.Globalization.CultureInfo.InvariantCulture);
                     Version = new System.Version((byte)((convertedValue & 0xFF000000) >> 24), (byte)((convertedValue & 0xFF0000) >> 16), (ushort)(convertedValue & 0xFFFF));
 
-                    VersionMajor = Convert.ToUInt32(row26, System.Globalization.CultureInfo.InvariantCulture);
-                    VersionMinor = Convert.ToUInt32(row27, System.Globalization.CultureInfo.InvariantCulture);
-                    WindowsInstaller = Convert.ToUInt32(row30, System.Globalization.CultureInfo.InvariantCulture);
+                    VersionMajor = Convert.ToUInt32(productKey.GetValue("VersionMajor"), System.Globalization.CultureInfo.InvariantCulture);
+                    VersionMinor = Convert.ToUInt32(productKey.GetValue("VersionMinor"), System.Globalization.CultureInfo.InvariantCulture);
+                    WindowsInstaller = Convert.ToUInt32(productKey.GetValue("WindowsInstaller"), System.Globalization.CultureInfo.InvariantCulture);
 
                     // Version is always set once the key opens, so a found key always means
                     // installed.
-                    return (Version != null) ? true : false;
+                    return Version != null;
                 }
             return false;
         }

@@ -109,7 +109,7 @@ namespace InstalatorCore.Components
             }
             else if (commandValue == "Exists")
             {
-                return fileInfo.Exists ? true : false;
+                return fileInfo.Exists;
             }
             else
             {
