@@ -201,8 +201,7 @@ namespace InstalatorCore.Components
         {
             try
             {
-                var combined = Path.Combine(path1, path2);
-                return combined;
+                return Path.Combine(path1, path2);
             }
             catch (Exception e)
             {

@@ -25,13 +25,12 @@ namespace InstalatorCore.Extensions
                         var dependComponentVersion = dependence.ConvertToVersion(versions);
                         componentVersions.Add(dependComponentVersion);
                         //mozliwość wczytywania wszystkich zaleznoiśi w sprawdzonych(wszystkie to autoselection = true)
-                        var securityDependences = dependComponentVersion.GetAllDependencies(versions); 
-                        if (securityDependences != null)
+                        var nestedDependences = dependComponentVersion.GetAllDependencies(versions);
+                        if (nestedDependences != null)
                         {
-                            var allCheckedDependences = securityDependences;
-                            if (allCheckedDependences.Any())
+                            if (nestedDependences.Any())
                             {
-                                componentVersions.AddRange(allCheckedDependences);
+                                componentVersions.AddRange(nestedDependences);
                             }
                         }
                     }

@@ -16,7 +16,7 @@ namespace InstalatorCore.Instal
 
         private int? StartProcess(string fileName, string arguments, bool headlessMode, int timeoutMinutes)
         {
-            _logger.Info("Instalacja " + fileName + " " + arguments + "");
+            _logger.Info("Instalacja " + fileName + " " + arguments);
             using (Process process = new Process())
             {
                 process.StartInfo.FileName = fileName;

@@ -167,16 +167,15 @@ namespace InstalatorCore.Sql
                 var svc = Windows.WindowsService.GetServiceByName("SQLBrowser");
                 if (svc != null)
                 {
-                    System.ServiceProcess.ServiceController sc = svc;
                     // A service that is paused or in a pending state is neither started nor
                     // counted as running, so the method returns false.
-                    if (sc.Status == System.ServiceProcess.ServiceControllerStatus.Stopped)
+                    if (svc.Status == System.ServiceProcess.ServiceControllerStatus.Stopped)
                         if (Windows.WindowsService.ChangeStartupMode(svc, Windows.WindowsService.ServiceStartMode.Automatic))
                         {
-                            sc.Start();
-                            sc.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Running, TimeSpan.FromSeconds(10));
+                            svc.Start();
+                            svc.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Running, TimeSpan.FromSeconds(10));
                         }
-                    if (sc.Status == System.ServiceProcess.ServiceControllerStatus.Running)
+                    if (svc.Status == System.ServiceProcess.ServiceControllerStatus.Running)
                         return true;
                 }
 

@@ -66,7 +66,7 @@ namespace InstalatorCore.Windows
             }
             catch (Exception ex)
             {
-                _logger.Error(ex, "Nie udało się utworzyć katalogu " + path + "");
+                _logger.Error(ex, "Nie udało się utworzyć katalogu " + path);
                 return false;
             }
         }
@@ -94,7 +94,7 @@ namespace InstalatorCore.Windows
             }
             catch (Exception ex)
             {
-                _logger.Error(ex, "Nie udało się przenieść pliku z " + currentPath + " do " + destinationPath + " " + ex.Message + "");
+                _logger.Error(ex, "Nie udało się przenieść pliku z " + currentPath + " do " + destinationPath + " " + ex.Message);
                 return false;
             }
         }
@@ -113,7 +113,7 @@ namespace InstalatorCore.Windows
             }
             catch (Exception ex)
             {
-                _logger.Error(ex, "Nie udało się ustawić datę utworzenia pliku" + path + " " + ex.Message + "");
+                _logger.Error(ex, "Nie udało się ustawić datę utworzenia pliku" + path + " " + ex.Message);
                 return false;
             }
         }

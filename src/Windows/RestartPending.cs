@@ -104,8 +104,7 @@ namespace InstalatorCore.Windows
                 {
                     var sb = new StringBuilder();
                     list.ForEach(item => sb.Append(item ?? ""));
-                    var allString = sb.ToString();
-                    _logger.Info($"Wykryto elementy w PendingFileRenameOperations {allString}");
+                    _logger.Info($"Wykryto elementy w PendingFileRenameOperations {sb}");
                     return true;
                 }
             }
