@@ -47,8 +47,8 @@ namespace InstalatorCore.Sql
                 // The database service is restarted after the registry and certificate changes,
                 // which it reads only at startup.
                 var restart = RestartService(instanceName);
-                var restartBrowsert = RestartBrowserService();
-                if (tcpPort && firewallRules && remoteAccess && restart && restartBrowsert && certificate)
+                var restartBrowser = RestartBrowserService();
+                if (tcpPort && firewallRules && remoteAccess && restart && restartBrowser && certificate)
                 {
                     _logger.Info($"Pomyślnie skonfigurowano serwer {instanceName} port={port}");
                     return true;
@@ -81,17 +81,17 @@ namespace InstalatorCore.Sql
         private bool SetTcpPort(string instanceName, int port)
         {
             var registryPath = $@"SOFTWARE\Microsoft\Microsoft SQL Server\{instanceName}\MSSQLServer\SuperSocketNetLib\Tcp\IPAll";
-            var PortRegistryKey = "TcpPort";
+            var portRegistryKey = "TcpPort";
             var dynamicPortRegistryKey = "TcpDynamicPorts";
             string val = port.ToString();
             // TcpDynamicPorts is cleared so the instance listens only on the fixed TcpPort. If
             // both are set, the fixed port is not the only one used.
             _registryCheck.SetValue(RegistryHive.LocalMachine, registryPath, dynamicPortRegistryKey, string.Empty, RegistryValueKind.String);
-            _registryCheck.SetValue(RegistryHive.LocalMachine, registryPath, PortRegistryKey, val, RegistryValueKind.String);
+            _registryCheck.SetValue(RegistryHive.LocalMachine, registryPath, portRegistryKey, val, RegistryValueKind.String);
 
             // Both values are read back after writing, so a write that silently did nothing shows
             // up as false.
-            var tcp = _registryCheck.GetRegistryKeyValue(RegistryHive.LocalMachine, registryPath, PortRegistryKey);
+            var tcp = _registryCheck.GetRegistryKeyValue(RegistryHive.LocalMachine, registryPath, portRegistryKey);
             var dynamic = _registryCheck.GetRegistryKeyValue(RegistryHive.LocalMachine, registryPath, dynamicPortRegistryKey);
             if (tcp == val && (dynamic == string.Empty))
             {
@@ -192,12 +192,12 @@ namespace InstalatorCore.Sql
         {
             try
             {
-                var nameWithout = RemoveSqlVersionFromInstanceName(instanceName);
-                _logger.Info("Sprawdzanie czy certyfikat jest wymagany dla instancji: " + nameWithout);
-                var bRalsavel = new SecureSQL();
+                var nameWithoutVersion = RemoveSqlVersionFromInstanceName(instanceName);
+                _logger.Info("Sprawdzanie czy certyfikat jest wymagany dla instancji: " + nameWithoutVersion);
+                var secureSql = new SecureSQL();
                 SecureSQL.TStatusCheckCertificateOnServer status = SecureSQL.TStatusCheckCertificateOnServer.UnknownCheckOnServer;
-                bRalsavel.CheckCertificateOnServer(nameWithout, ref status);
-                _logger.Info($"Status certyfikatu dla instancji: {nameWithout} = {status}");
+                secureSql.CheckCertificateOnServer(nameWithoutVersion, ref status);
+                _logger.Info($"Status certyfikatu dla instancji: {nameWithoutVersion} = {status}");
                 // Any status other than CertificateValid, including an unknown status, means a
                 // certificate gets installed.
                 return status != SecureSQL.TStatusCheckCertificateOnServer.CertificateValid;
@@ -215,12 +215,12 @@ namespace InstalatorCore.Sql
         {
             try
             {
-                var nameWithout = RemoveSqlVersionFromInstanceName(instanceName);
-                _logger.Info("Instalacja certyfikatu dla instancji: " + nameWithout);
-                var bRalsavel = new SecureSQL();
+                var nameWithoutVersion = RemoveSqlVersionFromInstanceName(instanceName);
+                _logger.Info("Instalacja certyfikatu dla instancji: " + nameWithoutVersion);
+                var secureSql = new SecureSQL();
                 SecureSQL.TStatusInstallCertificateOnServer status = SecureSQL.TStatusInstallCertificateOnServer.UnknownInstallOnServer;
-                bRalsavel.InstallCertificateOnServer(nameWithout, validYears, ref status);
-                _logger.Info($"Status instalacji certyfikatu dla instancji: {nameWithout} = {status}");
+                secureSql.InstallCertificateOnServer(nameWithoutVersion, validYears, ref status);
+                _logger.Info($"Status instalacji certyfikatu dla instancji: {nameWithoutVersion} = {status}");
                 // Only ServiceStarted counts as success. Any other reported status, even an
                 // intermediate one, gives false.
                 return status == SecureSQL.TStatusInstallCertificateOnServer.ServiceStarted;

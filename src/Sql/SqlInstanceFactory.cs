@@ -71,7 +71,7 @@ namespace InstalatorCore.Sql
         /// </summary>
         private Dictionary<string, string> GetAllProperties(string instanceName)
         {
-            Dictionary<string, string> sqlProperities = new Dictionary<string, string>();
+            Dictionary<string, string> sqlProperties = new Dictionary<string, string>();
 
             // instanceName is the registry key name under the SQL Server root, not necessarily the
             // display name.
@@ -82,40 +82,40 @@ namespace InstalatorCore.Sql
 
             foreach (var item in setupTab)
             {
-                if (!sqlProperities.ContainsKey(item.Key))
+                if (!sqlProperties.ContainsKey(item.Key))
                 {
-                    sqlProperities.Add(item.Key, item.Value);
+                    sqlProperties.Add(item.Key, item.Value);
                 }
             }
             foreach (var item in tcpTab)
             {
-                if (!sqlProperities.ContainsKey(item.Key))
+                if (!sqlProperties.ContainsKey(item.Key))
                 {
-                    sqlProperities.Add(item.Key, item.Value);
+                    sqlProperties.Add(item.Key, item.Value);
                 }
             }
             foreach (var item in ipAllTab)
             {
-                if (!sqlProperities.ContainsKey(item.Key))
+                if (!sqlProperties.ContainsKey(item.Key))
                 {
-                    sqlProperities.Add(item.Key, item.Value);
+                    sqlProperties.Add(item.Key, item.Value);
                 }
             }
             foreach (var item in mssqlServer)
             {
-                if (!sqlProperities.ContainsKey(item.Key))
+                if (!sqlProperties.ContainsKey(item.Key))
                 {
-                    sqlProperities.Add(item.Key, item.Value);
+                    sqlProperties.Add(item.Key, item.Value);
                 }
             }
 
             //assign instance name if not exists
-            if (!sqlProperities.ContainsKey(nameof(SqlInstance.InstanceName)))
+            if (!sqlProperties.ContainsKey(nameof(SqlInstance.InstanceName)))
             {
-                sqlProperities.Add(nameof(SqlInstance.InstanceName), instanceName);
+                sqlProperties.Add(nameof(SqlInstance.InstanceName), instanceName);
             }
 
-            return sqlProperities;
+            return sqlProperties;
         }
 
         private string GetDictionaryValueString(string key, Dictionary<string, string> dict)

@@ -117,9 +117,9 @@ namespace InstalatorCore.Windows
         /// </summary>
         private bool CurrentComputerNameDifferent(string key, string value)
         {
-            var v1 = registryCheck.GetRegistryKeyValue(RegistryHive.LocalMachine, @"SYSTEM\CurrentControlSet\Control\ComputerName\ComputerName", "ComputerName");
-            var v2 = registryCheck.GetRegistryKeyValue(RegistryHive.LocalMachine, @"SYSTEM\CurrentControlSet\Control\ComputerName\ActiveComputerName", "ComputerName");
-            if (!string.IsNullOrEmpty(v1) && !string.IsNullOrEmpty(v2) && v1 != v2) return true;
+            var computerName = registryCheck.GetRegistryKeyValue(RegistryHive.LocalMachine, @"SYSTEM\CurrentControlSet\Control\ComputerName\ComputerName", "ComputerName");
+            var activeComputerName = registryCheck.GetRegistryKeyValue(RegistryHive.LocalMachine, @"SYSTEM\CurrentControlSet\Control\ComputerName\ActiveComputerName", "ComputerName");
+            if (!string.IsNullOrEmpty(computerName) && !string.IsNullOrEmpty(activeComputerName) && computerName != activeComputerName) return true;
             return false;
         }
 

@@ -144,10 +144,10 @@ namespace InstalatorCore.Windows
 
         private bool CheckTlsEnabled()
         {
-            var regKey = _registryCheck.GetRegistryKeyValue(RegistryHive.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Internet Settings\WinHttp", "DefaultSecureProtocols");
-            var canParseToInt = int.TryParse(regKey, out int regKeyInt);
-            if (regKey == null || !canParseToInt) { return false; }
-            if ((regKeyInt & 2048) > 0) { return true; }
+            var regValue = _registryCheck.GetRegistryKeyValue(RegistryHive.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Internet Settings\WinHttp", "DefaultSecureProtocols");
+            var canParseToInt = int.TryParse(regValue, out int regValueInt);
+            if (regValue == null || !canParseToInt) { return false; }
+            if ((regValueInt & 2048) > 0) { return true; }
             return false;
         }
 

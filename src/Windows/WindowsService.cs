@@ -70,9 +70,9 @@ namespace InstalatorCore.Windows
             {
                 // Reads the raw Start value. Enum.TryParse also accepts numbers that have no enum
                 // member, so such a mode comes back unchanged.
-                var v = registryCheck.GetRegistryKeyValue(Microsoft.Win32.RegistryHive.LocalMachine, $"SYSTEM\\CurrentControlSet\\Services\\{serviceController.ServiceName}", "Start");
+                var startValue = registryCheck.GetRegistryKeyValue(Microsoft.Win32.RegistryHive.LocalMachine, $"SYSTEM\\CurrentControlSet\\Services\\{serviceController.ServiceName}", "Start");
                 ServiceStartMode mode;
-                if(!string.IsNullOrEmpty(v) && Enum.TryParse(v, out mode)) return mode;
+                if(!string.IsNullOrEmpty(startValue) && Enum.TryParse(startValue, out mode)) return mode;
             }
             return ServiceStartMode.Undefined;
         }
