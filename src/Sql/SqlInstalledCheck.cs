@@ -95,8 +95,8 @@ namespace InstalatorCore.Sql
                 return CandidateStatus.SQL_Server_Edition_Is_Invalid;
             if (!string.Equals(sqlInstance.Collation, "Polish_CI_AS", StringComparison.OrdinalIgnoreCase))
                 return CandidateStatus.Invalid_Master_DB_Collation;
-            // LoginMode 2 is the mixed mode that ConnectValidate needs for its SQL-login attempts.
-            if (sqlInstance.LoginMode != 2)
+            // Mixed mode is what ConnectValidate needs for its SQL-login attempts.
+            if (sqlInstance.LoginMode != (int)SqlInstanceStatus.LoginModeEnum.Mixed)
                 return CandidateStatus.SQL_Server_Login_Mode_Is_Invalid;
             bool parsed = ushort.TryParse(sqlInstance.TcpPort, out ushort port);
             if (!sqlInstance.Enabled || string.IsNullOrEmpty(sqlInstance.TcpPort) || !parsed || !firewallTool.IsPortOpen(port))

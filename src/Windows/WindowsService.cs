@@ -120,7 +120,7 @@ namespace InstalatorCore.Windows
             public static extern IntPtr OpenSCManager(string machineName, string databaseName,
                 uint dwAccess);
 
-            [DllImportAttribute("advapi32.dll", EntryPoint = "CloseServiceHandle")]
+            [DllImport("advapi32.dll", EntryPoint = "CloseServiceHandle")]
             public static extern int CloseServiceHandle(IntPtr hSCObject);
 
             public static bool ChangeStartMode(ServiceController svc, ServiceStartMode mode)
